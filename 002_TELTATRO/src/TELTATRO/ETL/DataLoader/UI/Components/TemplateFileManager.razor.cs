@@ -1,0 +1,64 @@
+using BlazorDownloadFile;
+using Microsoft.AspNetCore.Components;
+using System.Net.Http;
+using TELTATRO.Common.Logging;
+
+namespace TELTATRO.ETL.DataLoader.UI.Components;
+
+public partial class TemplateFileManager : ComponentBase
+{
+    [Parameter] public string TemplateDownloadBaseUrl { get; set; }
+    private string _userErrorMessage;
+
+    [Inject] private IErrorLogger ErrorLogger { get; set; }
+    [Inject] private IBlazorDownloadFileService BlazorDownloadFileService { get; set; }
+
+    /// <summary>
+    /// fileName overrides the saved name: "FutureProduction.csv" is fetched but saved as
+    /// "VolumeForecasts.csv". When null, the template name is used.
+    /// </summary>
+    private async Task DownloadFile(string templateName, string fileName = null)
+    {
+        try
+        {
+            // Clear the previous error so the alert reflects only this attempt.
+            _userErrorMessage = string.Empty;
+
+            var apiClient = await CreateApiClient();
+
+            // The base URL and template name are joined as is, with no separator added, so the
+            // base URL needs its own trailing slash.
+            using (var requestContent = await apiClient.GetAsync(TemplateDownloadBaseUrl + templateName))
+            {
+                using var urlStream =
+                    await requestContent.Content.ReadAsStreamAsync();
+
+                // The whole body is buffered in memory because the download service takes a byte
+                // array.
+                using (var stream = new MemoryStream())
+                {
+                    await urlStream.CopyToAsync(stream);
+                    await BlazorDownloadFileService.DownloadFile(fileName ?? templateName, stream.ToArray(),
+                        "application/octet-stream");
+                }
+            }
+        }
+        catch (Exception e)
+        {
+            // Any failure is logged and shown in the alert rather than thrown out of the click
+            // handler.
+            ErrorLogger.AddToErrorLog(e);
+            _userErrorMessage = $"{e.Message}";
+        }
+    }
+
+    private Task<HttpClient> CreateApiClient()
+    {
+        // 2147483647 is int.MaxValue, the largest value this property accepts.
+        var result = new HttpClient()
+        {
+            MaxResponseContentBufferSize = 2147483647 // 2GB Limit
+        };
+        return Task.FromResult(result);
+    }
+}
