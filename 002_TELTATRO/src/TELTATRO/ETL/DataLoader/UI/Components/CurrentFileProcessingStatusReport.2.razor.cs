@@ -1,10 +1,10 @@
-using B3.CQRS.Core.Base;
-using B3.Common.ErrorHandling.Exceptions;
-using B3.Common.Logging;
+using TELTATRO.CQRS.Core.Base;
+using TELTATRO.Common.ErrorHandling.Exceptions;
+using TELTATRO.Common.Logging;
 using TELTATRO.ETL.Core.Converters;
 using TELTATRO.ETL.Core.Domain.Model;
 using TELTATRO.ETL.DataLoader.Core.Domain.Model;
-using B3.ShellFunctions.TimeZone;
+using TELTATRO.ShellFunctions.TimeZone;
 using BlazorDownloadFile;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -57,7 +57,11 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
             __builder.AddAttribute(16, "style", $"height: 400px");
             __builder.OpenElement(17, "div");
             __builder.AddAttribute(18, "class", "col-8");
-            __Blazor.B3.ETL.DataLoader.UI.Components.CurrentFileProcessingStatusReport.TypeInference.CreateSfGrid_0<StatusReport>(__builder, 19, 20, statusReports, 21, true, 22, "300", 23, (__builder2) => {
+            __builder.OpenComponent<SfGrid<StatusReport>>(19);
+            __builder.AddComponentParameter(20, "DataSource", statusReports);
+            __builder.AddComponentParameter(21, "AllowPaging", true);
+            __builder.AddComponentParameter(22, "Height", "300");
+            __builder.AddComponentParameter(23, "ChildContent", (RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<Syncfusion.Blazor.Grids.GridPageSettings>(24);
                 __builder2.AddComponentParameter(25, "PageSize", (object)(int)(5));
                 __builder2.CloseComponent();
@@ -204,7 +208,8 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
                     __builder3.CloseComponent();
                 }));
                 __builder2.CloseComponent();
-            });
+            }));
+            __builder.CloseComponent();
             __builder.CloseElement();
 
             __builder.AddMarkupContent(96, "\r\n    ");
@@ -286,7 +291,7 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
             __builder.AddAttribute(141, "class", "list-group-item");
             __builder.AddContent(142, "Start Time: ");
             // A missing start time shows the default minimum DateTimeOffset. This list is only
-            // visible for Processed files.
+            // visible for Done files.
             __builder.AddContent(143, selectedStatusReport?.DateStartedProcessing.GetValueOrDefault().DateTime);
             __builder.CloseElement();
             __builder.AddMarkupContent(144, "\r\n                ");
@@ -333,14 +338,14 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
         public bool ShowFailedRunsAsFailed { get; set; }
 
         /// <summary>
-        /// A run counts as failed only when the flag is on, the file reached Processed and it
+        /// A run counts as failed only when the flag is on, the file reached Done and it
         /// carries a JobErrorEvents list. The list's presence decides, not its count, and any other
         /// status keeps its normal display.
         /// </summary>
         private bool IsFailedRun(StatusReport statusReport) =>
             ShowFailedRunsAsFailed
             && statusReport != null
-            && statusReport.ProcessingStatus == ProcessingStatus.Processed
+            && statusReport.ProcessingStatus == ProcessingStatus.Done
             && statusReport.JobErrorEvents != null;
 
         private const string DefaultOutputFileButtonText = "Error File";
@@ -369,10 +374,10 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
         private string primaryErrorMessage;
 
         /// <summary>
-        /// The report list is hidden unless the selected file is Processed. Success styling is
+        /// The report list is hidden unless the selected file is Done. Success styling is
         /// added only when that run does not count as failed.
         /// </summary>
-        private string jobRunReportAreaCss => (selectedStatusReport != null && selectedStatusReport.ProcessingStatus == ProcessingStatus.Processed) ? !IsFailedRun(selectedStatusReport) ? "alert-success side-status-box" : "side-status-box" : "hiddenThing";
+        private string jobRunReportAreaCss => (selectedStatusReport != null && selectedStatusReport.ProcessingStatus == ProcessingStatus.Done) ? !IsFailedRun(selectedStatusReport) ? "alert-success side-status-box" : "side-status-box" : "hiddenThing";
         private string jobRunReportInfoMessageCss => string.IsNullOrEmpty(infoMessage) ? "hiddenThing" : "alert-info side-status-box";
         private string jobRunReportWarningMessageCss => warningMessages.Any() ? "alert-warning side-status-box" : "hiddenThing";
         private string jobRunReportErrorMessageCss => errorMessages.Any() ? "alert-danger side-status-box" : "hiddenThing";
@@ -543,7 +548,7 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
                 }
                 else if (responseMessage.Contains("Azure.RequestFailedException: The specified resource does not exist")
                     && selected != null
-                    && selected.ProcessingStatus == ProcessingStatus.Processed)
+                    && selected.ProcessingStatus == ProcessingStatus.Done)
                 {
                     selectedStatusReport = null;
                     errorMessages.Add("Could not find report. Try running the import again.");

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using System.Linq.Expressions;
 using Azure.Storage.Files.Shares;
 using TELTATRO.ETL.DataLoader.Core;
-using TELTATRO.ETL.DataLoader.UI.Components.Constants;
 using Syncfusion.Blazor.Grids;
 using Syncfusion.Blazor.ProgressBar;
 using Syncfusion.Blazor.DropDowns;

@@ -12,6 +12,12 @@ public partial class TemplateFileManager : ComponentBase
 
     [Inject] private IErrorLogger ErrorLogger { get; set; }
     [Inject] private IBlazorDownloadFileService BlazorDownloadFileService { get; set; }
+    [Inject] private Microsoft.Extensions.Options.IOptions<Configuration.DataLoaderBlickConfiguration> BlickOptions { get; set; }
+
+    /// <summary>
+    /// Rendered as a widget the component gets no parameters, so it takes the configured address.
+    /// </summary>
+    protected override void OnParametersSet() => TemplateDownloadBaseUrl ??= BlickOptions.Value.TemplateDownloadBaseURL;
 
     /// <summary>
     /// fileName overrides the saved name: "FutureProduction.csv" is fetched but saved as

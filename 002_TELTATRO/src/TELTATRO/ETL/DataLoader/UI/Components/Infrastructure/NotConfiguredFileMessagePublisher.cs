@@ -1,5 +1,4 @@
 using TELTATRO.ETL.DataLoader.Core.Domain.Commands;
-using TELTATRO.Messaging.Core.Enums;
 using TELTATRO.Messaging.Core.ServiceBus;
 using TELTATRO.Messaging.Core.Workflow;
 using Newtonsoft.Json;
