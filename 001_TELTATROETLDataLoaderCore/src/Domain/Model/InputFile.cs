@@ -90,15 +90,15 @@ public class InputFile: Aggregate,
             
             var jobRunner = factory.GetJobRunner(jobSpec, ID, SourceOfProcessingRequest);
             
-            // Blocks until the runner finishes. Events are passed on up to the first
-            // JobProcessingFinished, which is not yielded, and the loop stops there.
+            // Blocks until the runner finishes. Events are passed on up to and including the first
+            // JobProcessingFinished, and the loop stops there.
             foreach (var item in jobRunner.Run().Result) 
             {
+                yield return item;
                 if (item is JobProcessingFinished)
                 {
                     break;
                 }
-                yield return item;
             }
         }
         else
