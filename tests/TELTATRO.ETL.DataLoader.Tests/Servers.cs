@@ -10,8 +10,8 @@ using Xunit;
 namespace TELTATRO.ETL.DataLoader.Tests;
 
 /// <summary>
-/// Starts the Azure Files stand-in (over a fresh temp folder) and the loader service as child processes
-/// on free ports; kills both on dispose. Out of process because SimpleContainer is static.
+/// Starts the Azure Files stand-in (over a fresh temp folder), the loader service and the shell as child processes
+/// on free ports; kills them on dispose. Out of process because SimpleContainer is static.
 /// </summary>
 public sealed class Servers : IDisposable
 {
@@ -25,17 +25,23 @@ public sealed class Servers : IDisposable
     {
         var azureUrl = $"http://127.0.0.1:{FreePort()}";
         LoaderUrl = $"http://127.0.0.1:{FreePort()}";
+        ShellUrl = $"http://127.0.0.1:{FreePort()}";
         ConnectionString = $"DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=dGVzdHM=;FileEndpoint={azureUrl}/devstoreaccount1";
         Start("AzureFileShareService", azureUrl, $"--RootFolder={_rootFolder}");
         Start("LoaderService", LoaderUrl, $"--DataLoaderBlick:AzureStorageFileSharesConnectionString={ConnectionString}",
             $"--DataLoaderBlick:AzureStorageFileSharesFolderName={ShareName}");
         WaitUntilAnswering(azureUrl);
+        Start("Shell", ShellUrl);
         WaitUntilAnswering(LoaderUrl + "/status/T1");
+        WaitUntilAnswering(ShellUrl);
         var settings = new DataLoaderBlickConfiguration { AzureStorageFileSharesConnectionString = ConnectionString, AzureStorageFileSharesFolderName = ShareName };
         Files = new AzureFileStorageFileHandler(settings, new ConsoleErrorLogger());
     }
 
     public string LoaderUrl { get; }
+
+    /// <summary>The shell, which serves the Blick's static files such as its templates.</summary>
+    public string ShellUrl { get; }
 
     /// <summary>The connection string of the Azure Files stand-in.</summary>
     public string ConnectionString { get; }
