@@ -85,7 +85,7 @@ namespace TELTATRO.ETL.Core.Converters
             }
 
             var local = TimeZoneInfo.ConvertTime(value, _timeZone);
-            return (Nullable.GetUnderlyingType(objectType) ?? objectType) == typeof(DateTime) ? local.DateTime : local;
+            return (Nullable.GetUnderlyingType(objectType) ?? objectType) == typeof(DateTime) ? (object)local.DateTime : local;
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
