@@ -22,102 +22,73 @@ app.Run(async ctx =>
     var method = req.Method;
     res.Headers["x-ms-request-id"] = Guid.NewGuid().ToString();
     res.Headers["x-ms-version"] = req.Headers["x-ms-version"].FirstOrDefault() ?? "2025-11-05";
-    try
+    var parts = Segments(ctx.Features.Get<IHttpRequestFeature>().RawTarget.Split('?')[0]);
+    var (path, share) = (Resolve(parts), parts.Length >= 2 ? Resolve(parts[..2]) : null);
+    if (path == null || share == null) { await Fail(400, "InvalidResourceName", "The specified resource name contains invalid characters."); return; }
+    string restype = req.Query["restype"];
+
+    // Create Share: the handler only creates shares when missing.
+    if (restype == "share")
     {
-        var parts = Segments(ctx.Features.Get<IHttpRequestFeature>().RawTarget.Split('?')[0]);
-        var (path, share) = (Resolve(parts), parts.Length >= 2 ? Resolve(parts[..2]) : null);
-        if (path == null || share == null) { await Fail(400, "InvalidResourceName", "The specified resource name contains invalid characters."); return; }
-        string restype = req.Query["restype"], comp = req.Query["comp"];
-
-        if (restype == "share")
-        {
-            var exists = Directory.Exists(share);
-            if (method == "PUT" && exists) await Fail(409, "ShareAlreadyExists", "The specified share already exists.");
-            else if (method == "PUT") { Directory.CreateDirectory(share); Props(new DirectoryInfo(share), 201); }
-            else if (!exists) await Fail(404, "ShareNotFound", "The specified share does not exist.");
-            else if (method == "DELETE") { Directory.Delete(share, true); res.StatusCode = 202; }
-            else Props(new DirectoryInfo(share), 200);
-            return;
-        }
-        if (!Directory.Exists(share)) { await Fail(404, "ShareNotFound", "The specified share does not exist."); return; }
-        if (!Directory.Exists(Path.GetDirectoryName(path))) { await Fail(404, "ParentNotFound", "The specified parent path does not exist."); return; }
-
-        if (restype == "directory")
-        {
-            var exists = Directory.Exists(path) && path != share;
-            if (method == "PUT" && (exists || File.Exists(path))) await Fail(409, "ResourceAlreadyExists", "The specified resource already exists.");
-            else if (method == "PUT") { Directory.CreateDirectory(path); Props(new DirectoryInfo(path), 201); }
-            else if (!exists) await NotFound();
-            else if (method != "DELETE") Props(new DirectoryInfo(path), 200);
-            else if (Directory.EnumerateFileSystemEntries(path).Any()) await Fail(409, "DirectoryNotEmpty", "The specified directory is not empty.");
-            else { Directory.Delete(path); res.StatusCode = 202; }
-            return;
-        }
-        if (comp != null && comp != "range") { await Fail(400, "UnsupportedQueryParameter", $"comp={comp} is not supported by this stand-in."); return; }
-
-        if (method == "PUT" && comp == null)
-        {
-            if (Directory.Exists(path)) { await Fail(409, "ResourceTypeMismatch", "The specified resource type does not match the type of the existing resource."); return; }
-            if (req.Headers.TryGetValue("x-ms-copy-source", out var copySource))
-            {
-                // Copies finish at once, so the answer already says "success".
-                var source = Resolve(Segments(new Uri(copySource.ToString()).AbsolutePath));
-                if (source == null || !File.Exists(source)) { await Fail(404, "CannotVerifyCopySource", "The specified resource does not exist."); return; }
-                File.Copy(source, path, true);
-                res.Headers["x-ms-copy-id"] = Guid.NewGuid().ToString();
-                res.Headers["x-ms-copy-status"] = "success";
-                Props(new FileInfo(path), 202);
-                return;
-            }
-            if (req.Headers["x-ms-type"] != "file") { await Fail(400, "MissingRequiredHeader", "An HTTP header that's mandatory for this request is not specified."); return; }
-            await using (var created = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
-                created.SetLength(long.Parse(req.Headers["x-ms-content-length"].ToString()));
-            Props(new FileInfo(path), 201);
-            return;
-        }
-
-        var file = new FileInfo(path);
-        if (!file.Exists) { await NotFound(); return; }
-        var range = ParseRange(req.Headers["x-ms-range"].FirstOrDefault() ?? req.Headers.Range.FirstOrDefault());
-        if (method == "PUT")
-        {
-            // Put Range: the file keeps the size it was created with; writes past it are refused.
-            if (range?.End == null) { await Fail(400, "MissingRequiredHeader", "The x-ms-range header is required."); return; }
-            var (start, length) = (range.Value.Start, range.Value.End.Value - range.Value.Start + 1);
-            if (length <= 0 || start + length > file.Length) { await InvalidRange(); return; }
-            var bytes = new MemoryStream();
-            if (string.Equals(req.Headers["x-ms-write"], "clear", StringComparison.OrdinalIgnoreCase)) bytes.SetLength(length);
-            else await req.Body.CopyToAsync(bytes);
-            if (bytes.Length != length) { await Fail(400, "InvalidHeaderValue", "The range size does not match the body length."); return; }
-            await using (var stream = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
-            {
-                stream.Position = start;
-                bytes.WriteTo(stream);
-            }
-            Props(new FileInfo(path), 201);
-            return;
-        }
-        if (method == "DELETE") { file.Delete(); res.StatusCode = 202; return; }
-        if (method != "GET" && method != "HEAD") { await Fail(405, "UnsupportedHttpVerb", "The resource doesn't support the specified HTTP verb."); return; }
-
-        long from = 0, to = file.Length - 1;
-        if (range != null)
-        {
-            if (range.Value.Start >= file.Length) { await InvalidRange(); return; }
-            (from, to) = (range.Value.Start, Math.Min(range.Value.End ?? to, to));
-            res.Headers.ContentRange = $"bytes {from}-{to}/{file.Length}";
-        }
-        Props(file, range == null ? 200 : 206);
-        res.Headers["x-ms-type"] = "File";
-        res.Headers.AcceptRanges = "bytes";
-        res.ContentType = "application/octet-stream";
-        res.ContentLength = to - from + 1;
-        if (method == "GET" && to >= from) await res.SendFileAsync(path, from, to - from + 1);
+        if (Directory.Exists(share)) await Fail(409, "ShareAlreadyExists", "The specified share already exists.");
+        else { Directory.CreateDirectory(share); Props(new DirectoryInfo(share), 201); }
+        return;
     }
-    catch (Exception exception) when (exception is FormatException or OverflowException or UriFormatException)
+    if (!Directory.Exists(share)) { await Fail(404, "ShareNotFound", "The specified share does not exist."); return; }
+    if (!Directory.Exists(Path.GetDirectoryName(path))) { await Fail(404, "ParentNotFound", "The specified parent path does not exist."); return; }
+
+    // Create Directory: likewise only when missing.
+    if (restype == "directory")
     {
-        await Fail(400, "InvalidHeaderValue", "The value for one of the HTTP headers is not in the correct format.");
+        if (Directory.Exists(path) || File.Exists(path)) await Fail(409, "ResourceAlreadyExists", "The specified resource already exists.");
+        else { Directory.CreateDirectory(path); Props(new DirectoryInfo(path), 201); }
+        return;
     }
+
+    if (method == "PUT" && req.Query["comp"] != "range")
+    {
+        if (req.Headers.TryGetValue("x-ms-copy-source", out var copySource))
+        {
+            // Copies finish at once, so the answer already says "success".
+            var source = Resolve(Segments(new Uri(copySource.ToString()).AbsolutePath));
+            if (source == null || !File.Exists(source)) { await Fail(404, "CannotVerifyCopySource", "The specified resource does not exist."); return; }
+            File.Copy(source, path, true);
+            res.Headers["x-ms-copy-id"] = Guid.NewGuid().ToString();
+            res.Headers["x-ms-copy-status"] = "success";
+            Props(new FileInfo(path), 202);
+            return;
+        }
+        await using (var created = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+            created.SetLength(long.Parse(req.Headers["x-ms-content-length"].ToString()));
+        Props(new FileInfo(path), 201);
+        return;
+    }
+
+    var file = new FileInfo(path);
+    if (!file.Exists) { await NotFound(); return; }
+    if (method == "PUT")
+    {
+        // Put Range ("bytes=start-end"): the file keeps the size it was created with; writes past it are refused.
+        var bounds = req.Headers["x-ms-range"].ToString()["bytes=".Length..].Split('-').Select(long.Parse).ToArray();
+        var bytes = new MemoryStream();
+        await req.Body.CopyToAsync(bytes);
+        if (bounds[0] + bytes.Length > file.Length) { await Fail(416, "InvalidRange", "The range specified is invalid for the current size of the resource."); return; }
+        await using (var stream = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+        {
+            stream.Position = bounds[0];
+            bytes.WriteTo(stream);
+        }
+        Props(new FileInfo(path), 201);
+        return;
+    }
+    if (method == "DELETE") { file.Delete(); res.StatusCode = 202; return; }
+
+    // Get File (download) and Get File Properties (HEAD, for exists).
+    Props(file, 200);
+    res.Headers["x-ms-type"] = "File";
+    res.ContentType = "application/octet-stream";
+    res.ContentLength = file.Length;
+    if (method == "GET") await res.SendFileAsync(path);
 
     // Status plus the headers the SDK reads into its result models (it takes defaults for missing ones).
     void Props(FileSystemInfo info, int status)
@@ -133,7 +104,6 @@ app.Run(async ctx =>
     }
 
     Task NotFound() => Fail(404, "ResourceNotFound", "The specified resource does not exist.");
-    Task InvalidRange() => Fail(416, "InvalidRange", "The range specified is invalid for the current size of the resource.");
 
     async Task Fail(int status, string code, string message)
     {
@@ -157,10 +127,3 @@ string Resolve(string[] segments)
     return full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) ? full : null;
 }
 
-static (long Start, long? End)? ParseRange(string value)
-{
-    if (string.IsNullOrEmpty(value)) return null;
-    if (!value.StartsWith("bytes=", StringComparison.Ordinal)) throw new FormatException();
-    var bounds = value[6..].Split('-');
-    return (long.Parse(bounds[0]), bounds.Length > 1 && bounds[1] != "" ? long.Parse(bounds[1]) : null);
-}

@@ -49,21 +49,7 @@ var app = builder.Build();
 app.MapPost("/messages/EnqueueFile", async (HttpRequest request) =>
 {
     using var reader = new StreamReader(request.Body);
-    EnqueueFile command;
-    try
-    {
-        command = JsonConvert.DeserializeObject<EnqueueFile>(await reader.ReadToEndAsync());
-    }
-    catch (JsonException exception)
-    {
-        return Results.BadRequest(exception.Message);
-    }
-
-    if (command == null || string.IsNullOrEmpty(command.TenantCode) || string.IsNullOrEmpty(command.FileName) || command.AggregateID == Guid.Empty)
-    {
-        return Results.BadRequest("An EnqueueFile needs TenantCode, FileName and AggregateID.");
-    }
-
+    var command = JsonConvert.DeserializeObject<EnqueueFile>(await reader.ReadToEndAsync());
     queue.Enqueue(command);
     return Results.Text(command.AggregateID.ToString(), statusCode: StatusCodes.Status202Accepted);
 });

@@ -102,21 +102,15 @@ public class GridEvents<TValue> : ComponentBase
 }
 
 /// <summary>Holds the columns of the enclosing grid, in markup order.</summary>
-public class GridColumns : ComponentBase, IDisposable
+public class GridColumns : ComponentBase
 {
-    private int _generation;
-    private bool _disposed;
-
     [CascadingParameter] private IGrid Grid { get; set; }
 
     [Parameter] public RenderFragment ChildContent { get; set; }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        // The key changes when one column leaves while others stay, so all columns are made anew and
-        // register again in markup order, rather than a replacement landing at the end.
         builder.OpenComponent<CascadingValue<GridColumns>>(0);
-        builder.SetKey(_generation);
         builder.AddComponentParameter(1, "Value", this);
         builder.AddComponentParameter(2, "IsFixed", true);
         builder.AddComponentParameter(3, "ChildContent", ChildContent);
@@ -128,28 +122,11 @@ public class GridColumns : ComponentBase, IDisposable
         Grid?.Columns.Add(column);
         Grid?.Refresh();
     }
-
-    internal void Changed() => Grid?.Refresh();
-
-    internal void Remove(GridColumn column)
-    {
-        if (!_disposed && Grid != null && Grid.Columns.Remove(column))
-        {
-            Grid.Columns.Clear();
-            Grid.Refresh();
-            _generation++;
-            StateHasChanged();
-        }
-    }
-
-    public void Dispose() => _disposed = true;
 }
 
 /// <summary>One grid column: the item property it shows, or a template that draws its cells.</summary>
-public class GridColumn : ComponentBase, IDisposable
+public class GridColumn : ComponentBase
 {
-    private string _signature;
-
     [CascadingParameter] private GridColumns Parent { get; set; }
 
     [Parameter] public string Field { get; set; }
@@ -168,17 +145,4 @@ public class GridColumn : ComponentBase, IDisposable
         string.IsNullOrEmpty(Field) ? null : item?.GetType().GetProperty(Field)?.GetValue(item)?.ToString();
 
     protected override void OnInitialized() => Parent?.Add(this);
-
-    protected override void OnParametersSet()
-    {
-        // Templates are new delegates on every render, so only what the table shows triggers a redraw.
-        var signature = $"{Field}|{HeaderText}|{TextAlign}|{Visible}|{Width}";
-        if (_signature != null && _signature != signature)
-        {
-            Parent?.Changed();
-        }
-        _signature = signature;
-    }
-
-    public void Dispose() => Parent?.Remove(this);
 }

@@ -44,19 +44,17 @@ namespace TELTATRO.CQRS.Core.CQRS
     public class SingleTenantMessageDispatcher : IMessageDispatcher
     {
         private readonly IEventStore _eventStore;
-        private readonly IErrorLogger _errorLogger;
-        private readonly IServiceProvider _serviceProvider;
-        private readonly bool _isInDebugMode;
         private readonly ConcurrentDictionary<Type, object> _commandHandlers = new();
         private readonly ConcurrentDictionary<(string, Type), List<object>> _subscribers = new();
 
+        /// <summary>
+        /// The logger, services and debug flag are taken as the loader hands them in; this stand-in
+        /// needs only the event store.
+        /// </summary>
         public SingleTenantMessageDispatcher(IEventStore eventStore, IErrorLogger errorLogger,
             IServiceProvider serviceProvider, bool isInDebugMode)
         {
             _eventStore = eventStore;
-            _errorLogger = errorLogger;
-            _serviceProvider = serviceProvider;
-            _isInDebugMode = isInDebugMode;
         }
 
         public void ScanInstanceForCommandHandlers(object instance)

@@ -37,15 +37,15 @@ namespace TELTATRO.CQRS.Core.Base
     /// </summary>
     public abstract class EntityBase
     {
+        /// <summary>
+        /// Nothing is committed through this stand-in, so the cancellation flag is not kept.
+        /// </summary>
         protected EntityBase(Guid id, bool ignoreCancellationOnCommit)
         {
             ID = id;
-            IgnoreCancellationOnCommit = ignoreCancellationOnCommit;
         }
 
         public Guid ID { get; set; }
-
-        protected bool IgnoreCancellationOnCommit { get; }
     }
 
     /// <summary>
