@@ -67,9 +67,12 @@ public class InMemoryStatusReports : ISubscribeToAsync<FileEnqueued>,
             return null;
         }
 
-        // This is the live value collection: later updates show through it, and enumerating it
-        // while an update runs throws.
-        return StatusReportsByTenant[tenantCode].Values;
+        // A copy taken under the lock that updates take: later updates do not show through it, so
+        // enumerating it while an update runs is safe.
+        lock (StatusReportsByTenant)
+        {
+            return StatusReportsByTenant[tenantCode].Values.ToList();
+        }
     }
 
     public async Task Apply(FileEnqueued e, string tenantCode)
@@ -163,15 +166,18 @@ public class InMemoryStatusReports : ISubscribeToAsync<FileEnqueued>,
             var inputFileEvents = await eventStore.FindEvents<InputFile>(aggregateID, tenantCode, CancellationToken.None);
             inputFileFromSource.ApplyEvents(inputFileEvents);
             var newStatusReport = inputFileFromSource.StatusReport;
-            // A tenant's map is created only when its first report arrives.
-            if (!StatusReportsByTenant.ContainsKey(tenantCode))
+            lock (StatusReportsByTenant)
             {
-                StatusReportsByTenant.Add(tenantCode, new Dictionary<Guid, StatusReport>());
-            }
+                // A tenant's map is created only when its first report arrives.
+                if (!StatusReportsByTenant.ContainsKey(tenantCode))
+                {
+                    StatusReportsByTenant.Add(tenantCode, new Dictionary<Guid, StatusReport>());
+                }
 
-            // The indexer replaces an existing report, so repeated events for one file do not
-            // throw on a duplicate key.
-            StatusReportsByTenant[tenantCode][aggregateID] = newStatusReport;
+                // The indexer replaces an existing report, so repeated events for one file do not
+                // throw on a duplicate key.
+                StatusReportsByTenant[tenantCode][aggregateID] = newStatusReport;
+            }
         }
     }
 }

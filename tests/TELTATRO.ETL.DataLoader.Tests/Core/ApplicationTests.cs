@@ -31,5 +31,11 @@ public class ApplicationTests
         Assert.True(InMemoryStatusReports.Instance.IsKnownFile(report.ID, "T1"));
         Assert.Same(report, InMemoryStatusReports.Instance.GetByID(command.AggregateID, "T1"));
         Assert.Null(InMemoryStatusReports.Instance.GetAllByTenantCode("T9"));
+
+        // A listing being read is not broken by a file enqueued meanwhile.
+        using var listed = InMemoryStatusReports.Instance.GetAllByTenantCode("T1").GetEnumerator();
+        Assert.True(listed.MoveNext());
+        await Application.Dispatcher.SendCommand(new EnqueueFile { AggregateID = Guid.NewGuid(), FileName = "b.csv", TenantCode = "T1", JobNameToRun = "ImportWells", IsProcessingManuallyScheduled = true }, "T1");
+        Assert.False(listed.MoveNext());
     }
 }

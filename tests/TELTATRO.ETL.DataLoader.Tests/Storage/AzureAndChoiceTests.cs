@@ -29,9 +29,9 @@ public class AzureAndChoiceTests
         var handler = _servers.Files;
         Assert.False(await handler.FileExists(_tenant, "a.csv"));
 
-        await handler.UploadToProvider(_tenant, "a.csv", new MemoryStream(Encoding.UTF8.GetBytes("h1,h2\n\n,,,\na,\nx\nab,\n1,2\n")));
+        await handler.UploadToProvider(_tenant, "a.csv", new MemoryStream(Encoding.UTF8.GetBytes("h1,h2\n\n,,,\na,\nx\nab,\n1,2\nKöln,é\n")));
         Assert.True(await handler.FileExists(_tenant, "a.csv"));
-        Assert.Equal(string.Join(Environment.NewLine, "h1,h2", "ab,", "1,2"), await Read(handler, "a.csv"));
+        Assert.Equal(string.Join(Environment.NewLine, "h1,h2", "ab,", "1,2", "Köln,é"), await Read(handler, "a.csv"));
 
         await handler.RenameFile(_tenant, "", "a.csv", "a-1.csv");
         Assert.False(await handler.FileExists(_tenant, "a.csv"));

@@ -71,6 +71,13 @@ public class ScreensTests : BunitContext
         Assert.Contains("Job Name: ImportWells", cut.Markup);
         Assert.Contains("There were 1 errors in job 'ImportWells'", cut.Find(".alert-warning").TextContent);
         Assert.NotEmpty(cut.FindAll("[data-output-file]"));
+
+        // An output file that is no longer on the store: the screen says so.
+        var reports = JsonConvert.DeserializeObject<List<StatusReport>>(await _servers.Http.GetStringAsync($"{_servers.LoaderUrl}/status/T1"));
+        var outputFile = reports.Single(r => r.FileName.Contains(row)).OutputFileName;
+        await _servers.Files.RenameFile("T1", "", outputFile, "moved_" + outputFile);
+        cut.FindAll("tr.e-row").Single(r => r.TextContent.Contains(row)).QuerySelector("[data-output-file]").Click();
+        cut.WaitForAssertion(() => Assert.Contains("Error file not found: " + outputFile, cut.Markup), TimeSpan.FromSeconds(10));
     }
 
     [Fact]
@@ -85,5 +92,11 @@ public class ScreensTests : BunitContext
         Assert.Equal("VolumeForecasts.csv", arguments[0]);
         var shipped = Path.Combine(AppContext.BaseDirectory, "../../../../../002_TELTATRO/wwwroot/templates/FutureProduction.csv");
         Assert.Equal(File.ReadAllBytes(shipped), (byte[])arguments[1]);
+
+        // A template the server does not have: the error is shown and nothing is saved.
+        var missing = Render<TemplateFileManager>(parameters => parameters.Add(p => p.TemplateDownloadBaseUrl, $"{_servers.LoaderUrl}/templates/"));
+        missing.FindAll("button").Single(b => b.TextContent == "Well CSV").Click();
+        missing.WaitForAssertion(() => Assert.Contains("404", missing.Find(".alert").TextContent), TimeSpan.FromSeconds(10));
+        Assert.Single(download.Invocations);
     }
 }

@@ -435,9 +435,10 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
                 // fire the row select event which makes the report pop up on the main screen.
                 _preventRowSelection = true;
 
-                await DownloadOutputFile(outputFileName);
-
+                // Cleared before the download, so a not-found message that it sets stays shown.
                 primaryErrorMessage = null;
+
+                await DownloadOutputFile(outputFileName);
             }
             catch (Exception ex)
             {
@@ -608,13 +609,13 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
 
         private async Task DownloadOutputFile(string fileName)
         {
-            var client = await CreateApiClient();
+            using var client = await CreateApiClient();
             // Exactly one slash joins base and file name: a base of "files" or "files/" with
             // "a.csv" both give "files/a.csv".
             var requestURL = OutputFileDownloadBaseURL.EndsWith("/") ? OutputFileDownloadBaseURL + fileName : OutputFileDownloadBaseURL + "/" + fileName;
             // GetAsync reads the whole body into the client's buffer before returning, which is
             // why CreateApiClient raises MaxResponseContentBufferSize.
-            var response = await client.GetAsync(requestURL);
+            using var response = await client.GetAsync(requestURL);
 
             if (!response.IsSuccessStatusCode)
             {

@@ -392,8 +392,8 @@ public partial class DataUploader: ComponentBase
         // With the size check on, the read limit equals MaxAllowedFileSize, so it agrees with the
         // check above. With the check off (0 or less), the file's own size is the limit, which
         // keeps the library's default cap from refusing a larger file.
-        await file.OpenReadStream(this.MaxAllowedFileSize > 0 ? this.MaxAllowedFileSize : file.Size)
-            .CopyToAsync(fileStream);
+        await using var browserStream = file.OpenReadStream(this.MaxAllowedFileSize > 0 ? this.MaxAllowedFileSize : file.Size);
+        await browserStream.CopyToAsync(fileStream);
         // CopyToAsync leaves the position at the end of the stream. Without this rewind, the later
         // upload would read nothing and store an empty file.
         fileStream.Position = 0;

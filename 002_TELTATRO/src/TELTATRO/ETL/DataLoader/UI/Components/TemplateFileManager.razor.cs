@@ -30,12 +30,15 @@ public partial class TemplateFileManager : ComponentBase
             // Clear the previous error so the alert reflects only this attempt.
             _userErrorMessage = string.Empty;
 
-            var apiClient = await CreateApiClient();
+            using var apiClient = await CreateApiClient();
 
             // The base URL and template name are joined as is, with no separator added, so the
             // base URL needs its own trailing slash.
             using (var requestContent = await apiClient.GetAsync(TemplateDownloadBaseUrl + templateName))
             {
+                // An error status (eg a template that is not there) throws, so it is shown below
+                // instead of being saved as the template.
+                requestContent.EnsureSuccessStatusCode();
                 using var urlStream =
                     await requestContent.Content.ReadAsStreamAsync();
 

@@ -62,9 +62,9 @@ public class AzureFileStorageFileHandler : IFileHandler
 		// Rows are joined with the host's newline and the last row has no trailing newline.
 		var fileContentResolved = string.Join(Environment.NewLine, lines);
 
-		// Encoding.ASCII writes each non-ASCII character as '?', so the byte count always equals
-		// the character count.
-		var outputBytes = System.Text.Encoding.ASCII.GetBytes(fileContentResolved);
+		// Written back as UTF-8, as it was read, so non-ASCII characters survive. GetBytes adds no
+		// byte order mark.
+		var outputBytes = System.Text.Encoding.UTF8.GetBytes(fileContentResolved);
 
 		// Sizes the file again to the cleaned byte count, which is usually smaller than the
 		// original stream length used above. The upload must fit within this size.
@@ -122,10 +122,20 @@ public class AzureFileStorageFileHandler : IFileHandler
 			var oldFile = directory.GetFileClient(oldFilePath);
 			
 			// Copies to the new name, keeping the source file's permissions. The old file is
-			// deleted afterwards.
-			var copyResult = await directory.GetFileClient(newFilePath).StartCopyAsync(oldFile.Uri, new ShareFileCopyOptions { FilePermissionCopyMode = PermissionCopyMode.Source });
+			// deleted only once the copy has succeeded; a copy still pending is waited for.
+			var newFile = directory.GetFileClient(newFilePath);
+			var copyResult = await newFile.StartCopyAsync(oldFile.Uri, new ShareFileCopyOptions { FilePermissionCopyMode = PermissionCopyMode.Source });
 			
 			copyResult.GetRawResponse();
+			
+			var copyStatus = copyResult.Value.CopyStatus;
+			while (copyStatus == CopyStatus.Pending)
+			{
+				await Task.Delay(500);
+				copyStatus = (await newFile.GetPropertiesAsync()).Value.CopyStatus;
+			}
+			
+			if (copyStatus != CopyStatus.Success) throw new IOException($"Copying '{oldFileName}' to '{newFileName}' ended as {copyStatus}.");
 			
 			await oldFile.DeleteAsync();
 		}
