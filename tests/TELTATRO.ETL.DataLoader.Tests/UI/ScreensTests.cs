@@ -90,7 +90,7 @@ public class ScreensTests : BunitContext
         cut.WaitForAssertion(() => Assert.Single(download.Invocations), TimeSpan.FromSeconds(10));
         var arguments = download.Invocations.Single().Arguments;
         Assert.Equal("VolumeForecasts.csv", arguments[0]);
-        var shipped = Path.Combine(AppContext.BaseDirectory, "../../../../../002_TELTATRO/wwwroot/templates/FutureProduction.csv");
+        var shipped = Path.Combine(AppContext.BaseDirectory, "../../../../../TELTATRO.ETL.DataLoader.UI.Components/wwwroot/templates/FutureProduction.csv");
         Assert.Equal(File.ReadAllBytes(shipped), (byte[])arguments[1]);
 
         // A template the server does not have: the error is shown and nothing is saved.
