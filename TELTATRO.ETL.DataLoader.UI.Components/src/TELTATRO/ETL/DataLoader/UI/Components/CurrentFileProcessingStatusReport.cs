@@ -8,6 +8,7 @@ using TELTATRO.ShellFunctions.TimeZone;
 using BlazorDownloadFile;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using Newtonsoft.Json;
 using Syncfusion.Blazor;
 using Syncfusion.Blazor.Buttons;
@@ -54,7 +55,7 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
 
             __builder.OpenElement(14, "div");
             __builder.AddAttribute(15, "class", $"row {statusReportsAreaCss}");
-            __builder.AddAttribute(16, "style", $"height: 400px");
+            __builder.AddAttribute(16, "style", "height: 400px");
             __builder.OpenElement(17, "div");
             __builder.AddAttribute(18, "class", "col-8");
             __builder.OpenComponent<SfGrid<StatusReport>>(19);
@@ -62,24 +63,24 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
             __builder.AddComponentParameter(21, "AllowPaging", true);
             __builder.AddComponentParameter(22, "Height", "300");
             __builder.AddComponentParameter(23, "ChildContent", (RenderFragment)((__builder2) => {
-                __builder2.OpenComponent<Syncfusion.Blazor.Grids.GridPageSettings>(24);
-                __builder2.AddComponentParameter(25, "PageSize", (object)(int)(5));
+                __builder2.OpenComponent<GridPageSettings>(24);
+                __builder2.AddComponentParameter(25, "PageSize", 5);
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(26, "\r\n            ");
-                __builder2.OpenComponent<Syncfusion.Blazor.Grids.GridEvents<StatusReport>>(27);
-                __builder2.AddComponentParameter(28, "RowSelected", (object)Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Syncfusion.Blazor.Grids.RowSelectEventArgs<StatusReport>>(this, RowSelected));
+                __builder2.OpenComponent<GridEvents<StatusReport>>(27);
+                __builder2.AddComponentParameter(28, "RowSelected", EventCallback.Factory.Create<RowSelectEventArgs<StatusReport>>(this, RowSelected));
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(29, "\r\n            ");
-                __builder2.OpenComponent<Syncfusion.Blazor.Grids.GridColumns>(30);
+                __builder2.OpenComponent<GridColumns>(30);
                 __builder2.AddAttribute(31, "ChildContent", (RenderFragment)((__builder3) => {
-                    __builder3.OpenComponent<Syncfusion.Blazor.Grids.GridColumn>(32);
+                    __builder3.OpenComponent<GridColumn>(32);
                     __builder3.AddComponentParameter(33, "Field", "ID");
                     __builder3.AddComponentParameter(34, "HeaderText", "File ID");
-                    __builder3.AddComponentParameter(35, "TextAlign", (object)Syncfusion.Blazor.Grids.TextAlign.Center);
-                    __builder3.AddComponentParameter(36, "Visible", (object)(bool)(false));
+                    __builder3.AddComponentParameter(35, "TextAlign", TextAlign.Center);
+                    __builder3.AddComponentParameter(36, "Visible", false);
                     __builder3.CloseComponent();
                     __builder3.AddMarkupContent(37, "\r\n                ");
-                    __builder3.OpenComponent<Syncfusion.Blazor.Grids.GridColumn>(38);
+                    __builder3.OpenComponent<GridColumn>(38);
                     __builder3.AddComponentParameter(39, "Field", "FileName");
                     __builder3.AddComponentParameter(40, "HeaderText", "File");
                     __builder3.AddComponentParameter(41, "Width", "190");
@@ -88,7 +89,7 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
                     // one branch's frames against the other's when the flag changes.
                     if (ShowFailedRunsAsFailed)
                     {
-                        __builder3.OpenComponent<Syncfusion.Blazor.Grids.GridColumn>(42);
+                        __builder3.OpenComponent<GridColumn>(42);
                         __builder3.AddComponentParameter(43, "Field", "ProcessingStatus");
                         __builder3.AddComponentParameter(44, "HeaderText", "Status");
                         __builder3.AddComponentParameter(45, "Width", "100");
@@ -96,12 +97,12 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
                     var r = context as StatusReport;
                     if (IsFailedRun(r))
                     {
-                        __builder4.AddMarkupContent(47, $"<span data-run-status=\"failed\" class=\"text-danger fw-bold\">Failed</span>");
+                        __builder4.AddMarkupContent(47, "<span data-run-status=\"failed\" class=\"text-danger fw-bold\">Failed</span>");
                     }
                     else
                     {
                         __builder4.OpenElement(48, "span");
-                        __builder4.AddAttribute(49, "data-run-status", $"normal");
+                        __builder4.AddAttribute(49, "data-run-status", "normal");
                         __builder4.AddContent(50, r?.ProcessingStatus);
                         __builder4.CloseElement();
                     }
@@ -110,19 +111,19 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
                     }
                     else
                     {
-                        __builder3.OpenComponent<Syncfusion.Blazor.Grids.GridColumn>(51);
+                        __builder3.OpenComponent<GridColumn>(51);
                         __builder3.AddComponentParameter(52, "Field", "ProcessingStatus");
                         __builder3.AddComponentParameter(53, "HeaderText", "Status");
                         __builder3.AddComponentParameter(54, "Width", "100");
                         __builder3.CloseComponent();
                     }
-                    __builder3.OpenComponent<Syncfusion.Blazor.Grids.GridColumn>(55);
+                    __builder3.OpenComponent<GridColumn>(55);
                     __builder3.AddComponentParameter(56, "Field", "ProcessingArea");
                     __builder3.AddComponentParameter(57, "HeaderText", "Type");
                     __builder3.AddComponentParameter(58, "Width", "100");
                     __builder3.CloseComponent();
                     __builder3.AddMarkupContent(59, "\r\n                ");
-                    __builder3.OpenComponent<Syncfusion.Blazor.Grids.GridColumn>(60);
+                    __builder3.OpenComponent<GridColumn>(60);
                     __builder3.AddComponentParameter(61, "HeaderText", "Started Processing");
                     __builder3.AddComponentParameter(62, "Width", "130");
                     __builder3.AddAttribute(63, "Template", (RenderFragment<object>)((context) =>  (__builder4) => {
@@ -132,11 +133,11 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
                     // other missing start time reads "Pending".
                     if (!startedProcessing.HasValue && IsFailedRun(r))
                     {
-                        __builder4.AddMarkupContent(64, $"<span data-start-time=\"not-started\">Not started</span>");
+                        __builder4.AddMarkupContent(64, "<span data-start-time=\"not-started\">Not started</span>");
                     }
                     else if (!startedProcessing.HasValue)
                     {
-                        __builder4.AddMarkupContent(65, $"<span>Pending</span>");
+                        __builder4.AddMarkupContent(65, "<span>Pending</span>");
                     }
                     else
                     {
@@ -149,10 +150,10 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
 
                             }));
                     __builder3.CloseComponent();
-                    __builder3.AddMarkupContent(68, $"\r\n                ");
-                    __builder3.OpenComponent<Syncfusion.Blazor.Grids.GridColumn>(69);
-                    __builder3.AddComponentParameter(70, "HeaderText", $"");
-                    __builder3.AddComponentParameter(71, "Width", $"100");
+                    __builder3.AddMarkupContent(68, "\r\n                ");
+                    __builder3.OpenComponent<GridColumn>(69);
+                    __builder3.AddComponentParameter(70, "HeaderText", "");
+                    __builder3.AddComponentParameter(71, "Width", "100");
                     __builder3.AddAttribute(72, "Template", (RenderFragment<object>)((context)=> {
                         // The file name is read once per row outside the returned fragment, so
                         // each button's click handler downloads the file of its own row.
@@ -160,13 +161,13 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
                         return (__builder4) => {
                         if (!string.IsNullOrEmpty(outputFileName))
                         {
-                            __builder4.OpenComponent<Syncfusion.Blazor.Buttons.SfButton>(73);
-                            __builder4.AddComponentParameter(74, "CssClass", (object)(outputFileButtonCssClass));
-                            __builder4.AddComponentParameter(75, "OnClick", (object)(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, async () => 
+                            __builder4.OpenComponent<SfButton>(73);
+                            __builder4.AddComponentParameter(74, "CssClass", outputFileButtonCssClass);
+                            __builder4.AddComponentParameter(75, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, async () =>
                             {
                                 await OnStatusReportCommandClicked(outputFileName);
-                            })));
-                            __builder4.AddComponentParameter(76, "data-output-file", (object)("true"));
+                            }));
+                            __builder4.AddComponentParameter(76, "data-output-file", "true");
                             __builder4.AddAttribute(77, "ChildContent", (RenderFragment)((__builder5) => {
                                 __builder5.AddContent(78, outputFileButtonText);
                             }));
@@ -176,32 +177,32 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
                     }));
                     __builder3.CloseComponent();
                     __builder3.AddMarkupContent(79, "\r\n                ");
-                    __builder3.OpenComponent<Syncfusion.Blazor.Grids.GridColumn>(80);
+                    __builder3.OpenComponent<GridColumn>(80);
                     __builder3.AddComponentParameter(81, "HeaderText", "Progress");
                     __builder3.AddComponentParameter(82, "Width", "200");
                     __builder3.AddAttribute(83, "Template", (RenderFragment<object>)((context) => (__builder) =>
                     {
                         if (IsFailedRun(context as StatusReport))
                         {
-                            __builder.AddMarkupContent(84, $"<span data-run-progress=\"failed\" class=\"text-danger fw-bold\">Failed</span>");
+                            __builder.AddMarkupContent(84, "<span data-run-progress=\"failed\" class=\"text-danger fw-bold\">Failed</span>");
                         }
                         else
                         {
-                            __builder.OpenComponent<Syncfusion.Blazor.ProgressBar.SfProgressBar>(85);
+                            __builder.OpenComponent<SfProgressBar>(85);
                             // The bar animates only while PercentComplete is below 100.
-                            __builder.AddComponentParameter(86, "IsActive", (object)(statusReportIsInProgress(context as StatusReport)));
-                            __builder.AddComponentParameter(87, "Type", (object)Syncfusion.Blazor.ProgressBar.ProgressType.Linear);
-                            __builder.AddComponentParameter(88, "Height", $"40");
-                            __builder.AddComponentParameter(89, "Minimum", (object)(double)(0));
-                            __builder.AddComponentParameter(90, "Maximum", (object)(double)(100));
-                            __builder.AddComponentParameter(91, "Theme", (object)Syncfusion.Blazor.Theme.Fabric);
-                            __builder.AddComponentParameter(92, "TrackThickness", (object)(double)(18));
-                            __builder.AddComponentParameter(93, "ProgressThickness", (object)(double)(16));
-                            __builder.AddComponentParameter(94, "ShowProgressValue", (object)(true));
+                            __builder.AddComponentParameter(86, "IsActive", StatusReportIsInProgress(context as StatusReport));
+                            __builder.AddComponentParameter(87, "Type", ProgressType.Linear);
+                            __builder.AddComponentParameter(88, "Height", "40");
+                            __builder.AddComponentParameter(89, "Minimum", 0.0);
+                            __builder.AddComponentParameter(90, "Maximum", 100.0);
+                            __builder.AddComponentParameter(91, "Theme", Theme.Fabric);
+                            __builder.AddComponentParameter(92, "TrackThickness", 18.0);
+                            __builder.AddComponentParameter(93, "ProgressThickness", 16.0);
+                            __builder.AddComponentParameter(94, "ShowProgressValue", true);
                             // Only a row that is not a StatusReport falls back to 100. This
-                            // matches statusReportIsInProgress treating a null report as not in
+                            // matches StatusReportIsInProgress treating a null report as not in
                             // progress.
-                            __builder.AddComponentParameter(95, "Value", (object)((context as StatusReport)?.PercentComplete ?? 100));
+                            __builder.AddComponentParameter(95, "Value", (context as StatusReport)?.PercentComplete ?? 100);
                             __builder.CloseComponent();
                         }
                     }));
@@ -643,7 +644,7 @@ namespace TELTATRO.ETL.DataLoader.UI.Components
         /// <summary>
         /// A null report counts as not in progress.
         /// </summary>
-        private static bool statusReportIsInProgress(StatusReport statusReport)
+        private static bool StatusReportIsInProgress(StatusReport statusReport)
         {
             if (statusReport == null) return false;
 
