@@ -366,53 +366,53 @@ public partial class DataUploader: ComponentBase
 
     private async Task UserSelectedFile(InputFileChangeEventArgs args)
     {
-            var file = PickedFileOrNull(args);
-            // No file chosen: the dialog was cancelled. There is nothing to reset, and the completion
-            // callback must not run - it would overwrite a file picked earlier in this session with
-            // the lone job name and re-arm the process-file button.
-            if (file is null)
+        var file = PickedFileOrNull(args);
+        // No file chosen: the dialog was cancelled. There is nothing to reset, and the completion
+        // callback must not run - it would overwrite a file picked earlier in this session with
+        // the lone job name and re-arm the process-file button.
+        if (file is null)
+        {
+            return;
+        }
+
+        try
+        {
+            _userErrorMessage = null;
+
+            var refusalReason = GetFileRefusalReason(file.Name, file.Size, this.AllowedExtensions,
+                this.MaxAllowedFileSize);
+            if (refusalReason is not null)
             {
+                _userErrorMessage = $"File '{file.Name}' could not be processed. Make sure the file is in the correct format, check the file extension, or try a different file. Error was: {refusalReason}";
                 return;
             }
 
-            try
-            {
-                _userErrorMessage = null;
+            // The whole file is buffered in memory, bounded by the read limit below.
+            var fileStream = new MemoryStream();
+            // With the size check on, the read limit equals MaxAllowedFileSize, so it agrees with the
+            // check above. With the check off (0 or less), the file's own size is the limit, which
+            // keeps the library's default cap from refusing a larger file.
+            await using var browserStream = file.OpenReadStream(this.MaxAllowedFileSize > 0 ? this.MaxAllowedFileSize : file.Size);
+            await browserStream.CopyToAsync(fileStream);
+            // CopyToAsync leaves the position at the end of the stream. Without this rewind, the later
+            // upload would read nothing and store an empty file.
+            fileStream.Position = 0;
 
-                var refusalReason = GetFileRefusalReason(file.Name, file.Size, this.AllowedExtensions,
-                    this.MaxAllowedFileSize);
-                if (refusalReason is not null)
-                {
-                    _userErrorMessage = $"File '{file.Name}' could not be processed. Make sure the file is in the correct format, check the file extension, or try a different file. Error was: {refusalReason}";
-                    return;
-                }
-
-        // The whole file is buffered in memory, bounded by the read limit below.
-        var fileStream = new MemoryStream();
-        // With the size check on, the read limit equals MaxAllowedFileSize, so it agrees with the
-        // check above. With the check off (0 or less), the file's own size is the limit, which
-        // keeps the library's default cap from refusing a larger file.
-        await using var browserStream = file.OpenReadStream(this.MaxAllowedFileSize > 0 ? this.MaxAllowedFileSize : file.Size);
-        await browserStream.CopyToAsync(fileStream);
-        // CopyToAsync leaves the position at the end of the stream. Without this rewind, the later
-        // upload would read nothing and store an empty file.
-        fileStream.Position = 0;
-
-        // One file at a time, matching the single "Browse..." selection the view offers.
-        _uploadFiles = [new SelectedFile(file.Name, fileStream)];
-            }
-            catch (Exception ex)
-            {
-                this.ErrorLogger.AddToErrorLog(ex, LogMetaData.Create(TenantCode));
-                _userErrorMessage = ScreenFailureMessage;
-            }
-            finally
-            {
-                // This runs for every outcome past the cancel check, including a refused file or a
-                // failed read, so the job selection area is shown and the lone job name is applied
-                // in each of those cases.
-                FilesUploadedCompleted();
-            }
+            // One file at a time, matching the single "Browse..." selection the view offers.
+            _uploadFiles = [new SelectedFile(file.Name, fileStream)];
+        }
+        catch (Exception ex)
+        {
+            this.ErrorLogger.AddToErrorLog(ex, LogMetaData.Create(TenantCode));
+            _userErrorMessage = ScreenFailureMessage;
+        }
+        finally
+        {
+            // This runs for every outcome past the cancel check, including a refused file or a
+            // failed read, so the job selection area is shown and the lone job name is applied
+            // in each of those cases.
+            FilesUploadedCompleted();
+        }
     }
 
     private void FilesUploadedCompleted()
