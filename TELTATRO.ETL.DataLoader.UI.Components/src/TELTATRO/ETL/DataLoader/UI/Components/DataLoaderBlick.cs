@@ -39,7 +39,7 @@ public sealed class DataLoaderBlick : IBlick
     {
         // Options bind from the "DataLoaderBlick" configuration section.
         services.AddOptions<DataLoaderBlickConfiguration>()
-            .BindConfiguration("DataLoaderBlick");
+            .BindConfiguration(DataLoaderBlickConfiguration.SectionName);
 
         services.AddSyncfusionBlazor();
 

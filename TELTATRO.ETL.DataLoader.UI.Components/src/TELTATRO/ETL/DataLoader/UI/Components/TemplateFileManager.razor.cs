@@ -57,17 +57,16 @@ public partial class TemplateFileManager : ComponentBase
             // Any failure is logged and shown in the alert rather than thrown out of the click
             // handler.
             ErrorLogger.AddToErrorLog(e);
-            _userErrorMessage = $"{e.Message}";
+            _userErrorMessage = e.Message;
         }
     }
 
     private Task<HttpClient> CreateApiClient()
     {
-        // 2147483647 is int.MaxValue, the largest value this property accepts.
-        var result = new HttpClient()
+        // int.MaxValue (2 GB) is the largest value this property accepts.
+        return Task.FromResult(new HttpClient()
         {
-            MaxResponseContentBufferSize = 2147483647 // 2GB Limit
-        };
-        return Task.FromResult(result);
+            MaxResponseContentBufferSize = int.MaxValue
+        });
     }
 }

@@ -48,13 +48,13 @@ public class AzureFileStorageFileHandler : IFileHandler
 		
 		while (reader.Peek() >= 0)
 		{
-			string? line = await reader.ReadLineAsync();
+			string line = await reader.ReadLineAsync();
 			
 			if (line == null) break;
 			
 			// Keeps only rows with more than one character once commas are removed, so "", ",,,"
 			// and even "a," are dropped while "ab," stays.
-			if ((line.Replace(",", "")).Length > (1)) lines.Add(line);
+			if (line.Replace(",", "").Length > 1) lines.Add(line);
 		}
 		
 		reader.Close();
@@ -64,7 +64,7 @@ public class AzureFileStorageFileHandler : IFileHandler
 
 		// Written back as UTF-8, as it was read, so non-ASCII characters survive. GetBytes adds no
 		// byte order mark.
-		var outputBytes = System.Text.Encoding.UTF8.GetBytes(fileContentResolved);
+		var outputBytes = Encoding.UTF8.GetBytes(fileContentResolved);
 
 		// Sizes the file again to the cleaned byte count, which is usually smaller than the
 		// original stream length used above. The upload must fit within this size.
@@ -125,8 +125,6 @@ public class AzureFileStorageFileHandler : IFileHandler
 			// deleted only once the copy has succeeded; a copy still pending is waited for.
 			var newFile = directory.GetFileClient(newFilePath);
 			var copyResult = await newFile.StartCopyAsync(oldFile.Uri, new ShareFileCopyOptions { FilePermissionCopyMode = PermissionCopyMode.Source });
-			
-			copyResult.GetRawResponse();
 			
 			var copyStatus = copyResult.Value.CopyStatus;
 			while (copyStatus == CopyStatus.Pending)
