@@ -75,7 +75,7 @@ public class InputFile: Aggregate,
     {
         // If the tenant code is unknown, TryGetValue leaves tenant null. With no data stores,
         // FirstOrDefault gives a default pair whose Value is null.
-        SimpleInjector.Container container = SimpleContainer.Instance;
+        Container container = SimpleContainer.Instance;
         TELTATRO.Common.Tenancy.Tenant tenant;
         container.GetInstance<TELTATRO.Common.Tenancy.ITenantCatalog>().AllTenants.TryGetValue(TenantCode, out tenant);
         var dataStoreConfiguration = tenant?.DataStoreConfigurations?.FirstOrDefault().Value;
@@ -134,8 +134,8 @@ public class InputFile: Aggregate,
             throw new ArgumentNullException(nameof(FileName));
         }
         string oldFileName = FileName;        
-        string extension = System.IO.Path.GetExtension(oldFileName);
-        string fileNameWithoutExtension = System.IO.Path.GetFileNameWithoutExtension(oldFileName);
+        string extension = Path.GetExtension(oldFileName);
+        string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(oldFileName);
         // The finish time is inserted before the extension: "report.csv" becomes
         // "report-yyMMdd-HHmmss.csv". If JobProcessingFinished was never applied, the stamp is
         // "010101-000000".
